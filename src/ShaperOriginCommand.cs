@@ -259,7 +259,7 @@ namespace BraleTec
             bboxBrep = brep.GetBoundingBox(plane);
             bboxFace = brepFace.OuterLoop.To3dCurve().GetBoundingBox(plane);
           }
-          Point3d bottomCorner = bboxBrep.Min;
+          Point3d bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
           Transform moveBboxOutsideFace = Transform.ChangeBasis(plane, Plane.WorldXY);
           Point3d bottomCorner2 = new Point3d(bottomCorner);
           bottomCorner2.Transform(moveBboxOutsideFace);
