@@ -115,8 +115,8 @@ namespace Rhino.Geometry
         /// <summary>True when the point in the face's plane lies inside the outer loop and in no hole.</summary>
         internal bool Contains(Point3d point, double tolerance)
         {
-            return Loops.Select((l, i) => (l.To3dCurve().Contains(point, Plane, tolerance), i))
-                .All(c => c.i == 0 ? c.Item1 != PointContainment.Outside : c.Item1 != PointContainment.Inside);
+            return Loops.Select(l => l.To3dCurve().Contains(point, Plane, tolerance))
+                .Select((c, i) => i == 0 ? c != PointContainment.Outside : c != PointContainment.Inside).All(inLoop => inLoop);
         }
 
         internal BrepFace Copy()
