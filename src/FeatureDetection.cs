@@ -45,7 +45,8 @@ public static class FeatureDetection
 {
     /// <summary>
     /// Finds the outer boundary, through holes and pockets with their floor heights. Only faces
-    /// whose normal at parameter (0,0) points within about 8 degrees of +Z count as tops.
+    /// whose normal at the middle of their domain, corrected for reversed orientation, points
+    /// within about 8 degrees of +Z count as tops.
     /// </summary>
     public static void DetectFeatures(Brep b, out List<Brep> boundaries, out List<Brep> pockets, out List<Brep> holes, out List<double> pocket_depths)
     {
@@ -55,7 +56,11 @@ public static class FeatureDetection
         List<InteriorFeature> interior_faces = new List<InteriorFeature>();
         foreach (BrepFace f in b.Faces)
         {
-            var normal = f.NormalAt(0.0, 0.0);
+            var normal = f.NormalAt(f.Domain(0).Mid, f.Domain(1).Mid);
+            if (f.OrientationIsReversed)
+            {
+                normal *= -1;
+            }
             if (normal * Vector3d.ZAxis > .99)
             {
                 // Each copy is flattened to Z=0 so later boolean operations happen in one plane,
@@ -77,7 +82,11 @@ public static class FeatureDetection
         boundaries = new List<Brep>();
         // The union of all upward faces gives the part's plan outline; any inner loop in it is a
         // through hole.
-        boundaries.Add(DetectOuterBoundary_FaceUnionMethod(b, interior_faces));
+        var outline = DetectOuterBoundary_FaceUnionMethod(b, interior_faces);
+        if (outline != null)
+        {
+            boundaries.Add(outline);
+        }
 
         foreach (var bd in boundaries)
         {
@@ -214,7 +223,7 @@ public static class FeatureDetection
         z_list.Sort();
         for (int zi = 0; zi < z_list.Count - 1; zi++)
         {
-            var slab_plane = new Plane(new Point3d(bb.Min.X, bb.Min.Y, z_list[zi]), new Vector3d(0, 0, 1));
+            var slab_plane = new Plane(new Point3d(0, 0, z_list[zi]), new Vector3d(0, 0, 1));
             var slab = new Box(slab_plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y),
                 new Interval(0, z_list[zi + 1] - z_list[zi]));
 
@@ -289,8 +298,8 @@ public static class FeatureDetection
         double working_layer_elevation,
         double pocket_elevation, ref List<InteriorFeature> pockets)
     {
-        // CreateBooleanUnion may return null, and this loop does not guard against that.
-        var diff_union = Rhino.Geometry.Brep.CreateBooleanUnion(diff_list, _Globals.tol);
+        // When the union fails, the regions are subtracted one by one.
+        var diff_union = Rhino.Geometry.Brep.CreateBooleanUnion(diff_list, _Globals.tol) ?? diff_list.ToArray();
         foreach (var d in diff_union)
         {
             d.MergeCoplanarFaces(_Globals.tol);
@@ -318,14 +327,14 @@ public static class FeatureDetection
         }
 
         var new_layer = Rhino.Geometry.Brep.CreateBooleanDifference(working_layer, diff_union, _Globals.tol);
-        // Nothing remains after the subtraction, so the working layer is left unchanged for later
-        // passes.
+        // Nothing remains after the subtraction, so the working layer is cleared for later passes.
         if (new_layer == null || new_layer.Length == 0)
         {
             // empty diff list
             _Globals.DebugAddObjects(working_layer, Color.Empty, "working_layer");
             _Globals.DebugAddObjects(diff_union, Color.Empty, "diff_list");
 
+            working_layer.Clear();
             diff_list.Clear();
             return;
         }
@@ -419,7 +428,7 @@ public static class FeatureDetection
             feature_boundaries.Add(feature.Boundary);
         }
 
-        results.AddRange(Brep.CreateBooleanUnion(feature_boundaries, _Globals.tol));
+        results.AddRange(Brep.CreateBooleanUnion(feature_boundaries, _Globals.tol) ?? new Brep[0]);
         if (results.Count > 0)
         {
             results[0].MergeCoplanarFaces(_Globals.tol);
@@ -503,8 +512,8 @@ public static class FeatureDetection
             }
         }
 
-        // If the split failed, splits is null here and this call throws.
-        splits.MergeCoplanarFaces(_Globals.tol);
+        // If the split failed, splits is null here and null is returned.
+        splits?.MergeCoplanarFaces(_Globals.tol);
 
         return splits;
     }

@@ -94,7 +94,7 @@ namespace BraleTec
           XmlElement el = svgFile.DrawBrepFace(face2, Color.Empty, .01f, color, breakupGroup);
           // Depth is stored as a positive, unit-scaled value because elevations below the top are
           // negative.
-          svgFile.AppendAttribute(el, "cutDepth", svgFile.Scale(-elevation).ToString(), nsShaper);
+          svgFile.AppendAttribute(el, "cutDepth", svgFile.Scale(-elevation), nsShaper);
 
           var fillColor = System.Drawing.Color.LightBlue;
           // Pockets lower than mid-height get dark blue text, shallower ones light blue.
@@ -105,6 +105,11 @@ namespace BraleTec
           // The text is centred in the largest inscribed circle so the label stays inside the
           // pocket.
           var circle = GreatestCircle.FindMax(face2, _Globals.tol);
+          // A pocket too narrow for any circle gets no label.
+          if (circle == null)
+          {
+            continue;
+          }
           Circle circle2 = new Circle(circle.Point, circle.CentroidDistance);
           // Label height is 0.06 inch, converted to the SVG unit system.
           Curve[] curves2 = TextInCircle(string.Format("{0:N3}", -elevation), doc, circle2, svgFile.ScaleFrom(0.06, UnitSystem.Inches));
@@ -211,7 +216,7 @@ namespace BraleTec
         if (saveFile.CurrentValue)
         {
           var dlg = new Rhino.UI.SaveFileDialog();
-          dlg.Filter = "SVG Files (*.svg)";
+          dlg.Filter = "SVG Files (*.svg)|*.svg";
           dlg.DefaultExt = ".svg";
           bool result = dlg.ShowSaveDialog();
           if (result)
@@ -234,7 +239,7 @@ namespace BraleTec
         BoundingBox bboxFace = brepFace.OuterLoop.To3dCurve().GetBoundingBox(true);
         Plane workPlane;
         // For NURBS-capable faces, a plane fitted to the control points sets the orientation, and
-        // it is flipped to agree with the face normal at (0,0).
+        // it is flipped to agree with the face normal at the middle of its domain.
         if (brepFace.HasNurbsForm() > 0)
         {
           var controlPoints = brepFace.ToNurbsSurface().Points;
@@ -247,7 +252,11 @@ namespace BraleTec
             }
           }
           var result = Plane.FitPlaneToPoints(points, out Plane plane);
-          var normal = brepFace.NormalAt(0, 0);
+          var normal = brepFace.NormalAt(brepFace.Domain(0).Mid, brepFace.Domain(1).Mid);
+          if (brepFace.OrientationIsReversed)
+          {
+            normal *= -1;
+          }
           if ((plane.Normal * normal) < 0)
           {
             plane.Flip();
@@ -276,6 +285,10 @@ namespace BraleTec
           bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
           brepFace.ClosestPoint(bottomCorner, out double u, out double v);
           var normal = brepFace.NormalAt(u, v);
+          if (brepFace.OrientationIsReversed)
+          {
+            normal *= -1;
+          }
           var point = brepFace.PointAt(u, v);
           workPlane = new Plane(point, normal);
         }

@@ -155,9 +155,12 @@ namespace BraleTec
           {
             currentMax = Math.Max(currentMax, pt.Z);
           }
-          // Visible only when nothing lies above the face at its widest point; a miss leaves
-          // MinValue and so counts as hidden. The result is cached after the first call.
-          if (Math.Abs(currentMax - Elevation) < _Globals.tol)
+          // Visible only when nothing lies above the face where the ray crosses it at its widest
+          // point; a miss leaves MinValue and so counts as hidden. The result is cached after the
+          // first call.
+          Point3d[] faceHits;
+          Rhino.Geometry.Intersect.Intersection.CurveBrep(testPoint, m_brepFace.DuplicateFace(false), _Globals.tol, out overlaps, out faceHits);
+          if (faceHits.Length > 0 && Math.Abs(currentMax - faceHits[0].Z) < _Globals.tol)
           {
             m_visible = true;
           }

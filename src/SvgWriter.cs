@@ -72,8 +72,8 @@ namespace BraleTec
       AppendChild(CreateComment(comment));
       AppendChild(this.m_svg_root);
       this.AppendAttribute(m_svg_root, "version", "1.1");
-      this.AppendAttribute(m_svg_root, "width", string.Format("{0}{1}", m_width, SvgUnitSystemName));
-      this.AppendAttribute(m_svg_root, "height", string.Format("{0}{1}", m_height, SvgUnitSystemName));
+      this.AppendAttribute(m_svg_root, "width", string.Format(CultureInfo.InvariantCulture, "{0}{1}", m_width, SvgUnitSystemName));
+      this.AppendAttribute(m_svg_root, "height", string.Format(CultureInfo.InvariantCulture, "{0}{1}", m_height, SvgUnitSystemName));
       // The viewBox uses the same numbers as width and height, without a unit. One user unit
       // therefore equals one SVG unit, and path coordinates are written in those units.
       this.AppendAttribute(m_svg_root, "viewBox", string.Format(CultureInfo.InvariantCulture, "0 0 {0} {1}", m_width, m_height));

@@ -24,9 +24,13 @@ namespace BraleTec
 
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
-            // Looks up the layer named "Default"; if no such layer exists this is null and the
-            // loop below throws.
+            // Looks up the layer named "Default"; if no such layer exists the command fails.
             Rhino.DocObjects.Layer layer = doc.Layers.FindName("Default", 0);
+            if (layer == null)
+            {
+                RhinoApp.WriteLine("Error: no layer named Default.");
+                return Result.Failure;
+            }
             Brep brep = null;
             List<Curve> curves = new List<Curve>();
             foreach (Rhino.DocObjects.RhinoObject rhObj in doc.Objects)
@@ -46,7 +50,12 @@ namespace BraleTec
                     }
                 }
             }
-            // Throws if no solid was found on the layer, because brep stays null.
+            // Fails if no solid was found on the layer.
+            if (brep == null)
+            {
+                RhinoApp.WriteLine("Error: no solid on the layer Default.");
+                return Result.Failure;
+            }
             BoundingBox box = brep.GetBoundingBox(true);
             _Globals.DEBUG = false;
             _Globals.doc = doc;

@@ -456,7 +456,7 @@ namespace Rhino.UI
         /// <summary>Asks for the file name on the command line; Enter or Cancel gives false.</summary>
         public bool ShowSaveDialog()
         {
-            RhinoApp.WriteLine("Save as " + Filter + ":");
+            RhinoApp.WriteLine("Save as " + Filter.Split('|')[0] + ":");
             var answer = RhinoApp.Answer();
             if (string.IsNullOrEmpty(answer) || answer.Equals("Enter", StringComparison.OrdinalIgnoreCase)
                 || answer.Equals("Cancel", StringComparison.OrdinalIgnoreCase))

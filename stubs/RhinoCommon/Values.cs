@@ -156,6 +156,7 @@ namespace Rhino.Geometry
 
         public double T0 { get; set; }
         public double T1 { get; set; }
+        public double Mid => (T0 + T1) / 2;
     }
 
     public struct BoundingBox

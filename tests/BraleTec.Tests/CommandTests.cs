@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -33,6 +34,21 @@ namespace BraleTec.Tests
         {
             RhinoApp.RunScript(script, false);
             return Command.LastCommandResult;
+        }
+
+        Result Run(string script, out string output)
+        {
+            var writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                return Run(script);
+            }
+            finally
+            {
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+                output = writer.ToString();
+            }
         }
 
         [Fact]
@@ -96,19 +112,35 @@ namespace BraleTec.Tests
         }
 
         [Fact]
-        public void EmptyAnswerForTheSurfaceEndsInTheErrorDialogAndFailure()
+        public void ShaperSvgWritesDecimalPointsInACommaCulture()
         {
-            var output = new StringWriter();
-            Console.SetOut(output);
+            var part = Brep.CreateBooleanDifference(new[] { FeatureDetectionTests.Rectangle(0, 0, 12.5, 7.5, 0) },
+                new[] { FeatureDetectionTests.Rectangle(2, 2, 6, 5, 0) }, 0.01)[0];
+            part.Append(FeatureDetectionTests.Rectangle(2, 2, 6, 5, -2.5));
+            RhinoDoc.Create(null).Objects.Add(part, new Rhino.DocObjects.ObjectAttributes { Name = "part" });
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             try
             {
-                Assert.Equal(Result.Failure, Run("ShaperSvg SaveFile=No Enter Enter"));
+                Assert.Equal(Result.Success, Run("ShaperSvg part Enter " + svgPath));
             }
             finally
             {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+                CultureInfo.CurrentCulture = culture;
             }
-            Assert.Contains("ShaperSVG 1.0.0.0 Error", output.ToString());
+
+            var svg = new XmlDocument();
+            svg.Load(svgPath);
+            Assert.Equal("12.5mm", svg.DocumentElement.GetAttribute("width"));
+            var pocket = Elements(Elements(svg.DocumentElement)[1])[0];
+            Assert.Equal("2.5", pocket.GetAttribute("cutDepth", "http://www.shapertools.com/namespaces/shaper"));
+        }
+
+        [Fact]
+        public void EmptyAnswerForTheSurfaceEndsInTheErrorDialogAndFailure()
+        {
+            Assert.Equal(Result.Failure, Run("ShaperSvg SaveFile=No Enter Enter", out string output));
+            Assert.Contains("ShaperSVG 1.0.0.0 Error", output);
         }
 
         [Fact]
@@ -119,6 +151,19 @@ namespace BraleTec.Tests
             var test = doc.Layers.FindName("Test");
             var names = doc.Objects.Where(o => o.Attributes.LayerIndex == test.Index).Select(o => o.Attributes.Name);
             Assert.Equal(new[] { "BOUNDARY", "HOLE", "POCKET" }, names);
+        }
+
+        [Fact]
+        public void TestShaperSvgWithoutLayerDefaultSolidOrTopFaceStopsWithoutAnException()
+        {
+            Run("ShaperSvg SaveFile=No part Enter");
+            Assert.Equal(Result.Nothing, Run("TestShaperSvg", out string noTopFace));
+            Assert.Contains("no active faces", noTopFace);
+            var empty = RhinoDoc.Create(null);
+            Assert.Equal(Result.Failure, Run("TestShaperSvg", out string noSolid));
+            empty.Layers.FindName("Default").Name = "Layer 01";
+            Assert.Equal(Result.Failure, Run("TestShaperSvg", out string noLayer));
+            Assert.DoesNotContain("Exception", noTopFace + noSolid + noLayer);
         }
 
         [Fact]

@@ -53,6 +53,16 @@ namespace BraleTec.Tests
         }
 
         [Fact]
+        public void UnobstructedSlopedFaceIsVisibleAndTheFloorBelowItHidden()
+        {
+            var roof = Brep.CreatePlanarBreps(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0),
+                new Point3d(10, 10, 5), new Point3d(0, 10, 5), new Point3d(0, 0, 0) }), 0.01)[0];
+            roof.Append(FeatureDetectionTests.Rectangle(0, 0, 10, 10, -1));
+
+            Assert.Equal(5, Assert.Single(new SvgBrep(roof).GetVisibleFaces()).Elevation, 6);
+        }
+
+        [Fact]
         public void StrokeAndFillFollowWidthAndColour()
         {
             var svg = new SvgWriter(100, 100, UnitSystem.Millimeters, "");
