@@ -80,12 +80,12 @@ namespace BraleTec.Example
         }
 
         /// <summary>Corners counter-clockwise seen from above.</summary>
-        static Point3d[] Rect(double x0, double y0, double x1, double y1, double z)
+        public static Point3d[] Rect(double x0, double y0, double x1, double y1, double z)
         {
             return new[] { new Point3d(x0, y0, z), new Point3d(x1, y0, z), new Point3d(x1, y1, z), new Point3d(x0, y1, z) };
         }
 
-        static Brep Planar(IEnumerable<Point3d> corners)
+        public static Brep Planar(IEnumerable<Point3d> corners)
         {
             return Brep.CreatePlanarBreps(new PolylineCurve(corners.Append(corners.First())), Tolerance)[0];
         }

@@ -114,9 +114,9 @@ namespace BraleTec.Tests
         [Fact]
         public void ShaperSvgWritesDecimalPointsInACommaCulture()
         {
-            var part = Brep.CreateBooleanDifference(new[] { FeatureDetectionTests.Rectangle(0, 0, 12.5, 7.5, 0) },
-                new[] { FeatureDetectionTests.Rectangle(2, 2, 6, 5, 0) }, 0.01)[0];
-            part.Append(FeatureDetectionTests.Rectangle(2, 2, 6, 5, -2.5));
+            var part = Brep.CreateBooleanDifference(new[] { Host.Planar(Host.Rect(0, 0, 12.5, 7.5, 0)) },
+                new[] { Host.Planar(Host.Rect(2, 2, 6, 5, 0)) }, 0.01)[0];
+            part.Append(Host.Planar(Host.Rect(2, 2, 6, 5, -2.5)));
             RhinoDoc.Create(null).Objects.Add(part, new Rhino.DocObjects.ObjectAttributes { Name = "part" });
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");

@@ -37,13 +37,6 @@ namespace BraleTec.Tests
             Assert.Empty(depths);
         }
 
-        /// <summary>A rectangle face, facing up.</summary>
-        internal static Brep Rectangle(double x0, double y0, double x1, double y1, double z)
-        {
-            return Brep.CreatePlanarBreps(new PolylineCurve(new[] { new Point3d(x0, y0, z), new Point3d(x1, y0, z),
-                new Point3d(x1, y1, z), new Point3d(x0, y1, z), new Point3d(x0, y0, z) }), 0.01)[0];
-        }
-
         static void AssertBox(double x0, double y0, double x1, double y1, BoundingBox box)
         {
             Assert.Equal(new[] { x0, y0, x1, y1 }, new[] { box.Min.X, box.Min.Y, box.Max.X, box.Max.Y }, new Near(1e-6));

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using BraleTec.Example;
 using Rhino;
 using Rhino.Geometry;
 using Xunit;
@@ -55,9 +56,8 @@ namespace BraleTec.Tests
         [Fact]
         public void UnobstructedSlopedFaceIsVisibleAndTheFloorBelowItHidden()
         {
-            var roof = Brep.CreatePlanarBreps(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0),
-                new Point3d(10, 10, 5), new Point3d(0, 10, 5), new Point3d(0, 0, 0) }), 0.01)[0];
-            roof.Append(FeatureDetectionTests.Rectangle(0, 0, 10, 10, -1));
+            var roof = Host.Planar(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 5), new Point3d(0, 10, 5) });
+            roof.Append(Host.Planar(Host.Rect(0, 0, 10, 10, -1)));
 
             Assert.Equal(5, Assert.Single(new SvgBrep(roof).GetVisibleFaces()).Elevation, 6);
         }
