@@ -1,5 +1,3 @@
-using Rhino.Geometry;
-
 namespace BraleTec
 {
     /// <summary>

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using Rhino;
 using Rhino.Geometry;
 
 namespace BraleTec;
-
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using Rhino;
-using Rhino.Geometry;
 
 /// <summary>
 /// A planar region with a Z range. Bottom == double.MinValue marks a through hole; any other bottom

@@ -1,14 +1,12 @@
 using System;
 using System.Drawing;
 using System.Collections.Generic;
-using System.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.DocObjects;
-using System.Diagnostics;
 using Rhino.Geometry.Intersect;
 using System.IO;
 using System.Xml;
@@ -304,7 +302,7 @@ namespace BraleTec
             // A curve that fails to transform is left where it was, and export carries on.
             crv.Transform(bringFaceToPlainSurface);
           }
-          catch (Exception ex)
+          catch (Exception)
           {
 
           }

@@ -1,7 +1,3 @@
-using Rhino.Geometry;
-using Rhino.Geometry.Intersect;
-using Rhino.Commands;
-
 namespace BraleTec
 {
   /// <summary>

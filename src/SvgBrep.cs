@@ -1,10 +1,6 @@
 using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 
 namespace BraleTec
 {
@@ -135,7 +131,7 @@ namespace BraleTec
           {
             greatestCircle = this.GreatestCircle;
           }
-          catch(ArgumentException ex)
+          catch(ArgumentException)
           {
             m_visible = false;
             return m_visible.Value;

@@ -1,10 +1,7 @@
 using Rhino;
-using Rhino.Display;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Text;

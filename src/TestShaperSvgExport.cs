@@ -1,11 +1,8 @@
-using System;
 using System.Drawing;
 using System.Collections.Generic;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Input;
-using Rhino.Input.Custom;
 using Rhino.DocObjects;
 
 namespace BraleTec

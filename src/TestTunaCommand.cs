@@ -3,7 +3,6 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using System;
 using System.Collections.Generic;
 
 namespace BraleTec

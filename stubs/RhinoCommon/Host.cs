@@ -10,7 +10,6 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
-using Rhino.Input;
 
 namespace Rhino
 {
@@ -476,10 +475,4 @@ namespace Rhino.UI
             RhinoApp.WriteLine(message);
         }
     }
-}
-
-namespace Rhino.Display
-{
-    /// <summary>Holds nothing: it lets `using Rhino.Display;` compile.</summary>
-    public class RhinoViewport { }
 }
