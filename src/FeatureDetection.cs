@@ -192,27 +192,27 @@ public static class FeatureDetection
     static List<InteriorFeature> DetectPocketsAndHoles_SlabMethod(Brep part, List<InteriorFeature> active_faces)
     {
         var interior_results = new List<InteriorFeature>();
-        var reco = new List<Brep>();
+        var slices = new List<Brep>();
 
         var bb = part.GetBoundingBox(true);
         // Inflating lets the slab boxes reach past the part so the top and bottom slices fully
         // enclose it.
         bb.Inflate(1);
 
-        var sorted_z_lists = new HashSet<double>();
-        sorted_z_lists.Add(bb.Min.Z);
-        sorted_z_lists.Add(bb.Max.Z);
+        var z_values = new HashSet<double>();
+        z_values.Add(bb.Min.Z);
+        z_values.Add(bb.Max.Z);
 
         foreach (var i in active_faces)
         {
             // only consider interior faces
             if (i.Bottom > double.MinValue)
             {
-                sorted_z_lists.Add(i.Bottom);
+                z_values.Add(i.Bottom);
             }
         }
 
-        var z_list = new List<double>(sorted_z_lists);
+        var z_list = new List<double>(z_values);
         z_list.Sort();
         for (int zi = 0; zi < z_list.Count - 1; zi++)
         {
@@ -225,12 +225,12 @@ public static class FeatureDetection
             {
                 foreach (var s in si)
                 {
-                    reco.Add(s);
+                    slices.Add(s);
                 }
             }
         }
 
-        foreach (var j in reco)
+        foreach (var j in slices)
         {
             var bbox = j.GetBoundingBox(true);
             var orig_tz = bbox.Max.Z;

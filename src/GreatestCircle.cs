@@ -28,15 +28,15 @@ public static class GreatestCircle
         var bbox = curve.GetBoundingBox(true);
         var min = bbox.Min;
         var max = bbox.Max;
-        // Despite the name this is the shorter bounding-box side, so the first grid cells never
-        // exceed the narrower extent; a 10 by 4 box gives a side of 4 and a half-size of 2.
-        var longest_axis = Math.Min(max.X - min.X, max.Y - min.Y);
-        var search_cell_size = longest_axis / 2;
+        // The shorter bounding-box side, so the first grid cells never exceed the narrower extent;
+        // a 10 by 4 box gives a side of 4 and a half-size of 2.
+        var shortest_axis = Math.Min(max.X - min.X, max.Y - min.Y);
+        var search_cell_size = shortest_axis / 2;
 
 
         // A region narrower than the requested precision cannot be refined, so no result is
         // returned.
-        if (longest_axis < precision)
+        if (shortest_axis < precision)
         {
             return null;
         }
@@ -59,7 +59,7 @@ public static class GreatestCircle
         var unsearchedCells = new SortedList<SearchCell, SearchCell>();
 
         var x_start = min.X;
-        // The grid covers the box with square cells of side longest_axis whose centres sit half a
+        // The grid covers the box with square cells of side shortest_axis whose centres sit half a
         // side in; a 10 by 4 box yields three columns at x offsets 2, 6 and 10 in a single row.
         while (x_start < max.X)
         {
@@ -72,10 +72,10 @@ public static class GreatestCircle
                     outerCurve: curve,
                     innerCurves: innerBoundaries);
                 unsearchedCells.Add(g, g);
-                y_start += longest_axis;
+                y_start += shortest_axis;
             }
 
-            x_start += longest_axis;
+            x_start += shortest_axis;
         }
 
         while (unsearchedCells.Any())

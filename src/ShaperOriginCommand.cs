@@ -44,11 +44,11 @@ namespace BraleTec
       BoundingBox bbBrep = brep.GetBoundingBox(true);
       Point3d bbMin = bbBrep.Min;
       Point3d bbMax = bbBrep.Max;
-      List<Brep> accepted;
-      List<Brep> caps;
-      List<Brep> labels;
+      List<Brep> boundaries;
+      List<Brep> holes;
+      List<Brep> pockets;
       List<double> elevations;
-      FeatureDetection.DetectFeatures(brep, out accepted, out labels, out caps, out elevations);
+      FeatureDetection.DetectFeatures(brep, out boundaries, out pockets, out holes, out elevations);
 
       string generator = String.Format("Generator: Rhino {0}, BraleTec Plug-in, Version {1}",
           RhinoApp.Version, typeof(SvgWriter).Assembly.GetName().Version);
@@ -66,30 +66,30 @@ namespace BraleTec
       XmlElement mainGroup = svgFile.SvgElement;
       svgFile.AppendAttribute(mainGroup, "x", "0" + svgFile.SvgUnitSystemName);
       svgFile.AppendAttribute(mainGroup, "y", "0" + svgFile.SvgUnitSystemName);
-      foreach (Brep brepFace in accepted)
+      foreach (Brep boundary in boundaries)
       {
-        foreach (var face in brepFace.Faces)
+        foreach (var face in boundary.Faces)
         {
           svgFile.DrawBrepFace(face, Color.Empty, 0, Color.Black);
         }
         if (!saveFile)
         {
-          _Globals.AddObject(brepFace, Color.Black);
+          _Globals.AddObject(boundary, Color.Black);
         }
       }
-      for (int i = 0; i < labels.Count; i++)
+      for (int i = 0; i < pockets.Count; i++)
       {
-        var face = labels[i];
+        var pocket = pockets[i];
         var elevation = elevations[i];
         // The top of the solid is passed as min, so shallow faces come out dark and deeper faces
         // light.
         Color color = colorFromDepth(bbMax.Z, bbMin.Z, elevation);
-        foreach (var face2 in face.Faces)
+        foreach (var face in pocket.Faces)
         {
           // Each pocket face gets its own group, which holds the face path and a subgroup for its
           // depth text.
-          XmlElement breakupGroup = svgFile.CreateGroup(svgFile.SvgElement);
-          XmlElement el = svgFile.DrawBrepFace(face2, Color.Empty, .01f, color, breakupGroup);
+          XmlElement pocketGroup = svgFile.CreateGroup(svgFile.SvgElement);
+          XmlElement el = svgFile.DrawBrepFace(face, Color.Empty, .01f, color, pocketGroup);
           // Depth is stored as a positive, unit-scaled value because elevations below the top are
           // negative.
           svgFile.AppendAttribute(el, "cutDepth", svgFile.Scale(-elevation), nsShaper);
@@ -102,17 +102,17 @@ namespace BraleTec
           }
           // The text is centred in the largest inscribed circle so the label stays inside the
           // pocket.
-          var circle = GreatestCircle.FindMax(face2, _Globals.tol);
+          var greatestCircle = GreatestCircle.FindMax(face, _Globals.tol);
           // A pocket too narrow for any circle gets no label.
-          if (circle == null)
+          if (greatestCircle == null)
           {
             continue;
           }
-          Circle circle2 = new Circle(circle.Point, circle.CentroidDistance);
+          Circle circle = new Circle(greatestCircle.Point, greatestCircle.CentroidDistance);
           // Label height is 0.06 inch, converted to the SVG unit system.
-          Curve[] curves2 = TextInCircle(string.Format("{0:N3}", -elevation), doc, circle2, svgFile.ScaleFrom(0.06, UnitSystem.Inches));
-          XmlElement textSubGroup = svgFile.CreateGroup(breakupGroup);
-          foreach (Curve crv in curves2)
+          Curve[] textCurves = TextInCircle(string.Format("{0:N3}", -elevation), doc, circle, svgFile.ScaleFrom(0.06, UnitSystem.Inches));
+          XmlElement textSubGroup = svgFile.CreateGroup(pocketGroup);
+          foreach (Curve crv in textCurves)
           {
             var el2 = svgFile.DrawCurve(crv, fillColor, .01f, Color.Empty, textSubGroup);
             svgFile.AppendAttribute(el2, "stroke-linecap", "round");
@@ -126,18 +126,18 @@ namespace BraleTec
         }
         if (!saveFile)
         {
-          _Globals.AddObject(face, color);
+          _Globals.AddObject(pocket, color);
         }
       }
-      foreach (Brep brepFace in caps)
+      foreach (Brep hole in holes)
       {
-        foreach (var face in brepFace.Faces)
+        foreach (var face in hole.Faces)
         {
           var el2 = svgFile.DrawBrepFace(face, Color.Black, .01f, Color.White);
         }
         if (!saveFile)
         {
-          _Globals.AddObject(brepFace, Color.White);
+          _Globals.AddObject(hole, Color.White);
         }
       }
 
@@ -267,9 +267,9 @@ namespace BraleTec
             bboxFace = brepFace.OuterLoop.To3dCurve().GetBoundingBox(plane);
           }
           Point3d bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
-          Transform moveBboxOutsideFace = Transform.ChangeBasis(plane, Plane.WorldXY);
+          Transform planeToWorldCoordinates = Transform.ChangeBasis(plane, Plane.WorldXY);
           Point3d bottomCorner2 = new Point3d(bottomCorner);
-          bottomCorner2.Transform(moveBboxOutsideFace);
+          bottomCorner2.Transform(planeToWorldCoordinates);
         
           _Globals.DebugAddObject(bottomCorner2);
           workPlane = plane;
@@ -292,15 +292,15 @@ namespace BraleTec
         }
         // Maps the work plane onto world XY, so the chosen face ends up flat at Z = 0 and the cut
         // depths become negative Z.
-        Transform bringFaceToPlainSurface = Transform.ChangeBasis(new Plane(new Point3d(0, 0, 0), new Vector3d(0, 0, 1)), workPlane);
-        brep.Transform(bringFaceToPlainSurface);
+        Transform faceToWorldXY = Transform.ChangeBasis(new Plane(new Point3d(0, 0, 0), new Vector3d(0, 0, 1)), workPlane);
+        brep.Transform(faceToWorldXY);
         _Globals.DebugAddObject(brep);
         foreach (var crv in curves)
         {
           try
           {
             // A curve that fails to transform is left where it was, and export carries on.
-            crv.Transform(bringFaceToPlainSurface);
+            crv.Transform(faceToWorldXY);
           }
           catch (Exception)
           {
@@ -334,9 +334,9 @@ namespace BraleTec
     }
     /// <summary>
     /// Returns faces whose normal at (0,0), corrected for reversed orientation, is within about 2.6
-    /// degrees of vv; vv is expected to be unit length.
+    /// degrees of direction; direction is expected to be unit length.
     /// </summary>
-    private List<BrepFace> GetPresentingFaces(Brep brep, Vector3d vv)
+    private List<BrepFace> GetPresentingFaces(Brep brep, Vector3d direction)
     {
       List<BrepFace> result = new List<BrepFace>();
       for (int i = 0; i < brep.Faces.Count; i++)
@@ -347,7 +347,7 @@ namespace BraleTec
         {
           normal *= -1;
         }
-        if ((normal * vv) > .999)
+        if ((normal * direction) > .999)
         {
           result.Add(face);
         }

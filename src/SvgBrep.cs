@@ -38,9 +38,9 @@ namespace BraleTec
     {
       Point3d from = new Point3d(p.X, p.Y, this.BoundingBox.Min.Z - 1);
       Point3d to = new Point3d(p.X, p.Y, this.BoundingBox.Max.Z + 1);
-      Curve[] intersection;
+      Curve[] overlaps;
       Point3d[] intersections;
-      Rhino.Geometry.Intersect.Intersection.CurveBrep(new LineCurve(from, to), m_brep, _Globals.tol, out intersection, out intersections);
+      Rhino.Geometry.Intersect.Intersection.CurveBrep(new LineCurve(from, to), m_brep, _Globals.tol, out overlaps, out intersections);
       double currentMax = double.MinValue;
       foreach (var pt in intersections)
       {
@@ -143,10 +143,10 @@ namespace BraleTec
           Point3d[] intersections;
           Curve[] overlaps;
 
-          LineCurve testPoint = new LineCurve(from, to);
+          LineCurve ray = new LineCurve(from, to);
           double currentMax = double.MinValue;
 
-          Rhino.Geometry.Intersect.Intersection.CurveBrep(testPoint, m_brepFace.Brep, _Globals.tol, out overlaps, out intersections);
+          Rhino.Geometry.Intersect.Intersection.CurveBrep(ray, m_brepFace.Brep, _Globals.tol, out overlaps, out intersections);
           foreach (var pt in intersections)
           {
             currentMax = Math.Max(currentMax, pt.Z);
@@ -155,7 +155,7 @@ namespace BraleTec
           // point; a miss leaves MinValue and so counts as hidden. The result is cached after the
           // first call.
           Point3d[] faceHits;
-          Rhino.Geometry.Intersect.Intersection.CurveBrep(testPoint, m_brepFace.DuplicateFace(false), _Globals.tol, out overlaps, out faceHits);
+          Rhino.Geometry.Intersect.Intersection.CurveBrep(ray, m_brepFace.DuplicateFace(false), _Globals.tol, out overlaps, out faceHits);
           if (faceHits.Length > 0 && Math.Abs(currentMax - faceHits[0].Z) < _Globals.tol)
           {
             m_visible = true;

@@ -94,13 +94,13 @@ namespace BraleTec
     /// </summary>
     public XmlElement WritePath(string path, System.Drawing.Color strokeColor, float strokeWidth, Color fillColor)
     {
-      var gendered_path = CreateElement("path", this.DocumentElement.NamespaceURI);
+      var path_element = CreateElement("path", this.DocumentElement.NamespaceURI);
       var attr_path = CreateAttribute("d");
       attr_path.Value = path;
-      gendered_path.Attributes.Append(attr_path);
-      SetAttributes(gendered_path, strokeColor, strokeWidth, fillColor);
-      ((XmlElement)m_svg_root).AppendChild(gendered_path);
-      return gendered_path;
+      path_element.Attributes.Append(attr_path);
+      SetAttributes(path_element, strokeColor, strokeWidth, fillColor);
+      ((XmlElement)m_svg_root).AppendChild(path_element);
+      return path_element;
     }
 
     /// <summary>
@@ -189,10 +189,10 @@ namespace BraleTec
     /// </summary>
     public XmlAttribute AppendAttribute(XmlElement element, string name, string value)
     {
-      var attributes = CreateAttribute(name);
-      attributes.Value = value;
-      element.Attributes.Append(attributes);
-      return attributes;
+      var attribute = CreateAttribute(name);
+      attribute.Value = value;
+      element.Attributes.Append(attribute);
+      return attribute;
     }
 
     /// <summary>
@@ -200,10 +200,10 @@ namespace BraleTec
     /// </summary>
     public XmlAttribute AppendAttribute(XmlElement element, string name, string value, string namespaceUri)
     {
-      var attributes = CreateAttribute(name, namespaceUri);
-      attributes.Value = value;
-      element.Attributes.Append(attributes);
-      return attributes;
+      var attribute = CreateAttribute(name, namespaceUri);
+      attribute.Value = value;
+      element.Attributes.Append(attribute);
+      return attribute;
     }
 
     /// <summary>
@@ -380,9 +380,9 @@ namespace BraleTec
         elem.Attributes.Append(attrstroke);
 
         XmlAttribute attrstrokeWidth = CreateAttribute("stroke-width");
-        float sizefill = strokeWidth > 0 ? strokeWidth : 0;
+        float width = strokeWidth > 0 ? strokeWidth : 0;
         // Width is in points, for example 0.5 gives "0.5pt".
-        attrstrokeWidth.Value = sizefill.ToString(CultureInfo.InvariantCulture) + "pt";
+        attrstrokeWidth.Value = width.ToString(CultureInfo.InvariantCulture) + "pt";
         elem.Attributes.Append(attrstrokeWidth);
 
         // Only written when the colour is partly transparent: A=128 gives about 0.502.

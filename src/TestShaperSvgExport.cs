@@ -39,11 +39,11 @@ namespace BraleTec
                     {
                         curves.Add(crv);
                     }
-                    Brep brep2 = rhObj.Geometry as Brep;
-                    if (brep2 != null)
+                    Brep solid = rhObj.Geometry as Brep;
+                    if (solid != null)
                     {
                         // If the layer holds several solids, the last one enumerated wins.
-                        brep = brep2;
+                        brep = solid;
                     }
                 }
             }
@@ -56,11 +56,11 @@ namespace BraleTec
             BoundingBox box = brep.GetBoundingBox(true);
             _Globals.DEBUG = false;
             _Globals.doc = doc;
-            List<Brep> accepted;
-            List<Brep> caps;
-            List<Brep> labels;
+            List<Brep> boundaries;
+            List<Brep> holes;
+            List<Brep> pockets;
             List<double> elevations;
-            FeatureDetection.DetectFeatures(brep, out accepted, out labels, out caps, out elevations);
+            FeatureDetection.DetectFeatures(brep, out boundaries, out pockets, out holes, out elevations);
 
             // Reuses the "Test" layer when present so repeated runs do not create duplicate
             // layers.
@@ -76,7 +76,7 @@ namespace BraleTec
             {
                 layerTestIndex = layerTest.Index;
             }
-            foreach (Brep b in accepted)
+            foreach (Brep b in boundaries)
             {
                 ObjectAttributes att = new ObjectAttributes();
                 att.LayerIndex = layerTestIndex;
@@ -85,7 +85,7 @@ namespace BraleTec
                 att.ObjectColor = Color.FromArgb(30, 30, 30);
                 doc.Objects.Add(b, att);
             }
-            foreach (Brep b in caps)
+            foreach (Brep b in holes)
             {
                 ObjectAttributes att = new ObjectAttributes();
                 att.LayerIndex = layerTestIndex;
@@ -98,18 +98,18 @@ namespace BraleTec
                 b.Transform(move);
                 doc.Objects.Add(b, att);
             }
-            // Assumes labels and elevations are parallel lists of equal length, with label i cut
+            // Assumes pockets and elevations are parallel lists of equal length, with pocket i cut
             // at elevation i.
             for (int i = 0; i < elevations.Count; i++)
             {
-                Brep b = labels[i];
+                Brep b = pockets[i];
                 double elevation = elevations[i];
                 ObjectAttributes att = new ObjectAttributes();
                 att.LayerIndex = layerTestIndex;
                 att.Name = "POCKET";
                 att.ColorSource = ObjectColorSource.ColorFromObject;
                 att.ObjectColor = Color.FromArgb(128, 128, 128);
-                // Drops each pocket label by its own elevation, so a pocket at Z = 0.25 is placed
+                // Drops each pocket by its own elevation, so a pocket at Z = 0.25 is placed
                 // 0.25 lower.
                 Transform move = Transform.Translation(new Vector3d(0, 0, -elevation));
                 b.Transform(move);
