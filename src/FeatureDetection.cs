@@ -45,7 +45,6 @@ public static class FeatureDetection
     {
         // Move top faces to Z=0. 
         // Store original Z for top faces.
-        List<double> z_tops = new List<double>();
         List<InteriorFeature> interior_faces = new List<InteriorFeature>();
         foreach (BrepFace f in b.Faces)
         {
@@ -63,7 +62,6 @@ public static class FeatureDetection
                 var orig_tz = bbox.Max.Z;
                 var xform = Transform.Translation(0.0, 0.0, -orig_tz);
                 b_copy.Transform(xform);
-                z_tops.Add(orig_tz);
                 interior_faces.Add(new InteriorFeature(b_copy, double.MaxValue, orig_tz));
             }
         }
@@ -111,7 +109,7 @@ public static class FeatureDetection
             {
                 holes.Add(feature.Boundary);
             }
-            else if (Math.Abs(feature.Bottom) > 0.01)
+            else if (Math.Abs(feature.Bottom) > _Globals.tol)
             {
                 basic_pockets.Add(feature.Boundary);
                 basic_pocket_depths.Add(feature.Bottom);
@@ -216,7 +214,7 @@ public static class FeatureDetection
         z_list.Sort();
         for (int zi = 0; zi < z_list.Count - 1; zi++)
         {
-            var slab_plane = new Plane(new Point3d(0, 0, z_list[zi]), new Vector3d(0, 0, 1));
+            var slab_plane = new Plane(new Point3d(0, 0, z_list[zi]), Vector3d.ZAxis);
             var slab = new Box(slab_plane, new Interval(bb.Min.X, bb.Max.X), new Interval(bb.Min.Y, bb.Max.Y),
                 new Interval(0, z_list[zi + 1] - z_list[zi]));
 
@@ -233,7 +231,6 @@ public static class FeatureDetection
         foreach (var j in slices)
         {
             var bbox = j.GetBoundingBox(true);
-            var orig_tz = bbox.Max.Z;
             var outer = DetectOuterBoundary(j);
             var feature_top_z = bbox.Max.Z;
             var feature_bottom_z = bbox.Min.Z;
@@ -433,8 +430,6 @@ public static class FeatureDetection
 
     static Brep DetectOuterBoundary_SilhouetteMethod(Brep brep)
     {
-        var results = new List<Brep>();
-
         // Silhouettes are taken from a viewpoint above the part and then projected flat onto the
         // world XY plane.
         var silhouettes = Rhino.Geometry.Silhouette.Compute(brep,

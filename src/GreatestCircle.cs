@@ -121,7 +121,7 @@ public static class GreatestCircle
         IEnumerable<Curve> innerBoundaries)
     {
         // Anything but Inside, including points on the curve within 0.01, counts as outside.
-        var contains = curve.Contains(point, Plane.WorldXY, 0.01);
+        var contains = curve.Contains(point, Plane.WorldXY, _Globals.tol);
         var parameter = 0.0;
         double minDistance = double.MaxValue;
 
@@ -145,7 +145,7 @@ public static class GreatestCircle
                 
                 // Being inside any hole flips the point to outside, even when it lies inside the
                 // outer curve.
-                if (innerBoundary.Contains(point, Plane.WorldXY, 0.01) == PointContainment.Inside)
+                if (innerBoundary.Contains(point, Plane.WorldXY, _Globals.tol) == PointContainment.Inside)
                 {
                     contains = PointContainment.Outside;
                 }

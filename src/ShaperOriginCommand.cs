@@ -133,7 +133,7 @@ namespace BraleTec
       {
         foreach (var face in hole.Faces)
         {
-          var el2 = svgFile.DrawBrepFace(face, Color.Black, .01f, Color.White);
+          svgFile.DrawBrepFace(face, Color.Black, .01f, Color.White);
         }
         if (!saveFile)
         {
@@ -144,7 +144,7 @@ namespace BraleTec
 
       foreach (Curve crv in curves)
       {
-        var el = svgFile.DrawCurve(crv, Color.Gray, .01f, Color.Empty);
+        svgFile.DrawCurve(crv, Color.Gray, .01f, Color.Empty);
         if (!saveFile)
         {
           _Globals.AddObject(crv, Color.Gray);
@@ -231,8 +231,6 @@ namespace BraleTec
             return Result.Cancel;
           }
         }
-        brepFace.Domain(0);
-        brepFace.Domain(1);
         BoundingBox bboxBrep = brep.GetBoundingBox(true);
         BoundingBox bboxFace = brepFace.OuterLoop.To3dCurve().GetBoundingBox(true);
         Plane workPlane;
@@ -268,19 +266,17 @@ namespace BraleTec
           }
           Point3d bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
           Transform planeToWorldCoordinates = Transform.ChangeBasis(plane, Plane.WorldXY);
-          Point3d bottomCorner2 = new Point3d(bottomCorner);
-          bottomCorner2.Transform(planeToWorldCoordinates);
+          bottomCorner.Transform(planeToWorldCoordinates);
         
-          _Globals.DebugAddObject(bottomCorner2);
+          _Globals.DebugAddObject(bottomCorner);
           workPlane = plane;
-          workPlane.Origin = bottomCorner2;
+          workPlane.Origin = bottomCorner;
         }
         else
         {
           // Fallback: the corner combines the solid's minimum X/Y with the face's lowest Z,
           // projected onto the face for origin and normal.
-          Point3d bottomCorner = bboxFace.Min;
-          bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
+          Point3d bottomCorner = new Point3d(bboxBrep.Min.X, bboxBrep.Min.Y, bboxFace.Min.Z);
           brepFace.ClosestPoint(bottomCorner, out double u, out double v);
           var normal = brepFace.NormalAt(u, v);
           if (brepFace.OrientationIsReversed)
@@ -292,7 +288,7 @@ namespace BraleTec
         }
         // Maps the work plane onto world XY, so the chosen face ends up flat at Z = 0 and the cut
         // depths become negative Z.
-        Transform faceToWorldXY = Transform.ChangeBasis(new Plane(new Point3d(0, 0, 0), new Vector3d(0, 0, 1)), workPlane);
+        Transform faceToWorldXY = Transform.ChangeBasis(Plane.WorldXY, workPlane);
         brep.Transform(faceToWorldXY);
         _Globals.DebugAddObject(brep);
         foreach (var crv in curves)
@@ -315,7 +311,7 @@ namespace BraleTec
         Rhino.UI.Dialogs.ShowTextDialog(
           string.Format(
         "Please copy and paste the text below, and post the error **and your model** at\n" +
-        "https://discourse.mcneel.com/t/shaper-origin-svg-export/\n\n{0}\n{1}", ex.ToString(), ex.StackTrace.ToString()),
+        "https://discourse.mcneel.com/t/shaper-origin-svg-export/\n\n{0}\n{1}", ex.ToString(), ex.StackTrace),
         string.Format("ShaperSVG {0} Error", Assembly.GetExecutingAssembly().GetName().Version));
         return Result.Failure;
       }
@@ -328,7 +324,7 @@ namespace BraleTec
       textEnt.TextHorizontalAlignment = Rhino.DocObjects.TextHorizontalAlignment.Center;
       textEnt.TextVerticalAlignment = Rhino.DocObjects.TextVerticalAlignment.Middle;
       textEnt.PlainText = text;
-      textEnt.Plane = new Plane(location.Center, new Vector3d(0, 0, 1));
+      textEnt.Plane = new Plane(location.Center, Vector3d.ZAxis);
       textEnt.TextHeight = initialSize;
       return textEnt.Explode();
     }

@@ -99,7 +99,7 @@ namespace BraleTec
       attr_path.Value = path;
       path_element.Attributes.Append(attr_path);
       SetAttributes(path_element, strokeColor, strokeWidth, fillColor);
-      ((XmlElement)m_svg_root).AppendChild(path_element);
+      m_svg_root.AppendChild(path_element);
       return path_element;
     }
 
@@ -255,8 +255,7 @@ namespace BraleTec
     public double ScaleFrom(double val, UnitSystem fromUnitSystem)
     {
       var conversion = RhinoMath.UnitScale(fromUnitSystem, m_svg_unit_system);
-      var result = val * conversion;
-      return result;
+      return val * conversion;
     }
 
     private XmlElement BrepFaceToPathElement(BrepFace face, System.Drawing.Color strokeColor, float strokeWidth, Color fillColor)
