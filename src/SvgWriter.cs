@@ -16,7 +16,7 @@ namespace BraleTec
   internal class SvgWriter : XmlDocument
   {
     /// <summary>
-    /// Construct new XmlDocument ready for writing Scalable Vector Graph (SVG) data
+    /// Construct new XmlDocument ready for writing Scalable Vector Graphics (SVG) data
     /// </summary>
     /// <param name="pageWidth">Width of clipping region in document units</param>
     /// <param name="pageHeight">Height of clipping region in document units</param>
@@ -125,7 +125,7 @@ namespace BraleTec
     }
 
     /// <summary>
-    /// Draw one Curve into the Scalable Vector Graph document.
+    /// Draw one Curve into the Scalable Vector Graphics document.
     /// </summary>
     public XmlElement DrawCurve(Curve curve, System.Drawing.Color strokeColor, float strokeWidth, System.Drawing.Color fillColor)
     {
@@ -133,7 +133,7 @@ namespace BraleTec
     }
 
     /// <summary>
-    /// Draw one Curve into the Scalable Vector Graph document.
+    /// Draw one Curve into the Scalable Vector Graphics document.
     /// </summary>
     public XmlElement DrawCurve(Curve curve, System.Drawing.Color strokeColor, float strokeWidth, System.Drawing.Color fillColor, XmlElement parentElement)
     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BraleTec.Tests
 {
-    /// <summary>Each job as a user runs it: the sample document, the plug-in loaded, a script at the command line.</summary>
+    /// <summary>Each command as a user runs it: the sample document, the plug-in loaded, a script at the command line.</summary>
     public class CommandTests : IDisposable
     {
         readonly RhinoDoc doc = Host.CreateDocument();
