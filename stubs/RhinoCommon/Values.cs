@@ -49,8 +49,6 @@ namespace Rhino.Geometry
             Z = z;
         }
 
-        public Point3d(Point3d point) : this(point.X, point.Y, point.Z) { }
-
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
